@@ -93,6 +93,7 @@ namespace Zim
 
 			// this is needed because of the stupid SetWindowPlacement BS -- form was closed/recycled, opened again at -32K,-32K
 			VisibleChanged += new EventHandler(ContactsForm_VisibleChanged);
+			Translate();
 		}
 
 		/// <summary>
@@ -539,7 +540,7 @@ namespace Zim
 			renameMenuItem.Text	= l.TranslationFor("Rename-Menu-Item", renameMenuItem.Text);
 			addCmd.Text			= l.TranslationFor("Contacts-Add-Cmd", addCmd.Text);
 			Text				= l.TranslationFor("Contacts-Form", Text);
-			Icon				= new Icon(ZimConfig.Instance.InstallPath + @"\Zim.ico");
+			Icon				= new Icon(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "Zim.ico"));
 		}
 	}
 }

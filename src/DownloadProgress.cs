@@ -329,7 +329,7 @@ namespace Zim
 				saveButton.Visible = false;
 				lblSaved.Visible = true;
 			}catch{
-				ZimSession.Instance.UI.ShowError("Error-Cannot-Write");
+				ZimSession.Instance.UI.ShowTranslatedError("Error-Cannot-Write");
 			} 
 
 		}
@@ -342,7 +342,7 @@ namespace Zim
 			lblSaved.Text = ls.TranslationFor("Download-Progress-Saved-Label", lblSaved.Text);
 
 			// Loads the background from the install folder each time Translate runs.
-			this.BackgroundImage = new System.Drawing.Bitmap( ZimConfig.Instance.InstallPath + @"\BackgroundImage.png");
+			this.BackgroundImage = new System.Drawing.Bitmap( System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "BackgroundImage.png"));
 
 		}
 

@@ -269,9 +269,6 @@ public System.Drawing.Bitmap CurrentFlagImage {
 				val = (string)m_translations[strKey];
 			}
 			catch {}
-			// The caller's default is discarded here, so missing keys always return the key with
-			// "#None" appended.
-			def = null;
 			return val != null ? val : ( def != null ? def : strKey + "#None");
 		}
 	}

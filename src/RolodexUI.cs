@@ -60,8 +60,8 @@ namespace Zim
             images.ImageSize = new Size(16, 16);
             images.TransparentColor = Color.Transparent;
 
-            images.Images.Add(Image.FromFile(ZimConfig.Instance.InstallPath + "\\pinpoint45.png"));
-            images.Images.Add(Image.FromFile(ZimConfig.Instance.InstallPath + "\\pinpointed.png"));
+            images.Images.Add(Image.FromFile(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "pinpoint45.png")));
+            images.Images.Add(Image.FromFile(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "pinpointed.png")));
 
             tabs.ImageList = images;
 
@@ -355,7 +355,7 @@ namespace Zim
             listView.Columns[2].Text = lang.TranslationFor("Zim-History-Col-Date",   listView.Columns[2].Text);
 
             // The icon file is loaded on every call to Translate.
-            Icon = new Icon(ZimConfig.Instance.InstallPath + "\\Zim.ico");
+            Icon = new Icon(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "Zim.ico"));
 		}
 
         public void UpdateData()

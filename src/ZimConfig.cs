@@ -45,9 +45,8 @@ namespace Zim
 			// match against.
 			defaultJabberPostfix = "@"+defaultJabberDomain;
 			jabberDomainExclusive = System.Configuration.ConfigurationSettings.AppSettings["Jabber Domain Exclusive"] == "true";
-			// CodeBase is a file URI; cutting the first six characters drops the "file:/" part and
-			// leaves a local path.
-			installPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).Substring(6);
+			// CodeBase is a file URI; its local path is the install folder's.
+			installPath = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 			init(CONFIG_FILE_NAME);
 		}
 		

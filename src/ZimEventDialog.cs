@@ -56,8 +56,8 @@ namespace Zim
 		{
 			this.queueFile = queueFile;
 			InitializeComponent();
-			this.Icon = new System.Drawing.Icon(ZimConfig.Instance.InstallPath + @"\Zim.ico");
-			this.BackgroundImage = Image.FromFile(ZimConfig.Instance.InstallPath + @"\BackgroundImage.png");
+			this.Icon = new System.Drawing.Icon(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "Zim.ico"));
+			this.BackgroundImage = Image.FromFile(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "BackgroundImage.png"));
 			Translate();
 			string mail = ZimConfig.Instance.jid2email(jid);
 			jidLabel.Text = (groups!= null && groups.Length>0)? groups+": "+mail : mail;

@@ -392,7 +392,7 @@ namespace Zim
 			// A new menu is built in the current language and attached here; the icon is loaded
 			// again from the install folder, and a missing Zim.ico makes this throw.
 			notifyIcon.ContextMenu = populateMenu();
-			Icon = new System.Drawing.Icon(ZimConfig.Instance.InstallPath + @"\Zim.ico"); 
+			Icon = new System.Drawing.Icon(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "Zim.ico")); 
 		}
 	}
 }
