@@ -324,8 +324,8 @@ namespace Zim
 					listView.Items.Clear();
 					while ( reader.Read() )
 					{
-						string action = Convert.ToString(reader["action"]);
-						action = settings.TranslationFor("Action-" + action, action);
+						string storedAction = Convert.ToString(reader["action"]);
+						string action = settings.TranslationFor("Action-" + storedAction, storedAction);
 						ListViewItem item = new ListViewItem( new string [] {
 																								action,
 																								config.jid2email(Convert.ToString(reader["sender"])),
@@ -339,16 +339,16 @@ namespace Zim
 						item.Tag = Convert.ToInt64(reader["id"]);
 						item.ImageIndex = fsImages.GetTheFileIconIndex(Convert.ToString(reader["file_name"]));
 						listView.Items.Add( item );
-						// This compares against the translated action text, so the grey styling
-						// applies only where the translation reads "Saved".
-						if (action == "Saved") { // Color grayed out if it's been opened once already
+						// This compares the stored, untranslated action, so the grey styling
+						// applies in every language.
+						if (storedAction == "Saved") { // Color grayed out if it's been opened once already
 							item.BackColor = Color.White;
 							item.ForeColor = Color.DarkGray;
 						}
 					}
 				}
-				// Shows the rows on this page, not the filtered total held by the paginator.
-				statusTotal.Text = lblTotal.Replace("%N%", listView.Items.Count.ToString());
+				// Shows the filtered total held by the paginator, not just the rows on this page.
+				statusTotal.Text = lblTotal.Replace("%N%", paginator.Count.ToString());
 			} finally {
 				endUpdate();
 			}
@@ -471,6 +471,7 @@ namespace Zim
 
 		private void paginator_StepChanged(object sender, System.EventArgs e)
 		{
+			storage.SetPref("history.paginator.step", paginator.Step);
 			Populate();
 		}
 
