@@ -39,6 +39,14 @@ namespace Zim
 		private Hashtable groups = new Hashtable();
 		private Hashtable items = new Hashtable();
 
+		/// <summary>
+		/// The tree starts with an empty image list, which its owner fills with the presence icons.
+		/// </summary>
+		public RosterTree()
+		{
+			ImageList = new ImageList();
+		}
+
 		public JabberClient Client
 		{
 			get { return client; }

@@ -374,7 +374,7 @@ namespace Zim
 			this.colType.Text = settings.TranslationFor("Zim-History-Col-Type", this.colType.Text);
 			this.colURL.Text = settings.TranslationFor("Zim-History-Col-URL", this.colURL.Text);
 			this.lblFilter.Text = settings.TranslationFor("Zim-History-Label-Filter", this.lblFilter.Text);
-			this.Icon = new Icon(ZimConfig.Instance.InstallPath + "\\Zim.ico");
+			this.Icon = new Icon(System.IO.Path.Combine(ZimConfig.Instance.InstallPath, "Zim.ico"));
 			btnLang.Image = settings.CurrentFlagImage;
 
 			lblTotal = settings.TranslationFor("Zim-History-Status-Total", "Total: %N%");

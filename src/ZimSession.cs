@@ -199,7 +199,7 @@ namespace Zim
 		/// A body that is a URL is a shared URL: it is queued and shown with the alert. Any other
 		/// body is chat, shown in the sender's chat window.
 		/// </summary>
-		private void client_OnMessage(object sender, Message msg)
+		private void client_OnMessage(object sender, jabber.protocol.client.Message msg)
 		{
 			string body = msg.Body;
 			if (msg.Type == MessageType.error || body == null || msg.From == null)

@@ -1,0 +1,150 @@
+using System;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using jabber;
+using jabber.protocol.client;
+using jabber.protocol.iq;
+using Xunit;
+using Zim;
+
+namespace Zim.Tests
+{
+	[Collection("Program")]
+	public class Contacts
+	{
+		/// <summary>
+		/// Opens the contacts window, adds bob as typed (jid2email form) and has bob approve.
+		/// </summary>
+		public static ContactsForm AddAndApprove(Bob bob)
+		{
+			Harness.OnUI(() => Harness.ClickMenu(Harness.T("Menu-Tools"), Harness.T("Menu-Contacts")));
+			ContactsForm form = Harness.WaitForForm<ContactsForm>();
+			Harness.OnUI(() => Harness.Find(form, "jidTextBox").Text = "bob");
+			Assert.True(Harness.OnUI(() => Harness.Find(form, "addCmd").Enabled));
+			Harness.Post(() => Harness.Click(form, "addCmd"));
+			Assert.Contains("bob", Harness.AnswerMessageBox("OK"));
+			foreach (PresenceType type in new PresenceType[] { PresenceType.subscribed, PresenceType.subscribe })
+			{
+				Presence p = new Presence(bob.Client.Document);
+				p.Type = type;
+				p.To = new JID("alice@localhost");
+				bob.Client.Write(p);
+			}
+			Harness.WaitFor(() => Nodes(form).Length == 1 && Nodes(form)[0].Parent.Text == Harness.T("No-Group") && Nodes(form)[0].ImageIndex == (int) ZimSession.Presence.Online);
+			return form;
+		}
+
+		public static RosterTree.ItemNode[] Nodes(ContactsForm form)
+		{
+			System.Collections.ArrayList found = new System.Collections.ArrayList();
+			foreach (TreeNode g in Tree(form).Nodes)
+				foreach (TreeNode n in g.Nodes)
+					if (n is RosterTree.ItemNode && ((RosterTree.ItemNode) n).JID.Bare == "bob@localhost")
+						found.Add(n);
+			return (RosterTree.ItemNode[]) found.ToArray(typeof(RosterTree.ItemNode));
+		}
+
+		public static RosterTree Tree(ContactsForm form)
+		{
+			return (RosterTree) Harness.Field(form, "roster");
+		}
+
+		private static string[] bobGroups()
+		{
+			return Harness.OnUI(() => { string[] g = Harness.Session.Roster[new JID("bob@localhost")].GetGroups(); Array.Sort(g); return string.Join(",", g); }).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+		}
+
+		private static void call(ContactsForm form, string handler, object args)
+		{
+			form.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { Tree(form), args });
+		}
+
+		private static TreeNode group(ContactsForm form, string name)
+		{
+			TreeNode node = Tree(form).GetGroupNode(name);
+			return node != null ? node : Tree(form).CreateGroupNode(name);
+		}
+
+		/// <summary>Drags bob's first node onto a group, with Ctrl held or not.</summary>
+		private static void drag(ContactsForm form, string target, bool ctrl)
+		{
+			Harness.OnUI(() =>
+			{
+				RosterTree tree = Tree(form);
+				tree.ExpandAll();
+				TreeNode to = group(form, target);
+				Rectangle b = to.Bounds;
+				Point p = tree.PointToScreen(new Point(b.X + b.Width / 2, b.Y + b.Height / 2));
+				DragEventArgs e = new DragEventArgs(new DataObject(Nodes(form)[0]), ctrl ? 8 : 0, p.X, p.Y, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
+				call(form, "roster_DragOver", e);
+				call(form, "roster_DragDrop", e);
+			});
+		}
+
+		[Fact]
+		public void AddedContactArrivesOnTheRosterFromTheServer()
+		{
+			using (Bob bob = new Bob())
+			{
+				ContactsForm form = AddAndApprove(bob);
+				Assert.Equal("bob", Harness.OnUI(() => Nodes(form)[0].Text));
+				Assert.Contains("alice@localhost subscribed ", bob.Presences.ToArray());
+			}
+		}
+
+		[Fact]
+		public void DragMovesAContactAndCtrlDragCopiesIt()
+		{
+			using (Bob bob = new Bob())
+			{
+				ContactsForm form = AddAndApprove(bob);
+				drag(form, "Work", false);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Work");
+				drag(form, "Home", true);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Home,Work");
+				Assert.Equal(2, Harness.OnUI(() => Nodes(form).Length));
+			}
+		}
+
+		[Fact]
+		public void RenamingAGroupMovesItsContactsAndRefusesBlankOrTakenNames()
+		{
+			using (Bob bob = new Bob())
+			{
+				ContactsForm form = AddAndApprove(bob);
+				drag(form, "Friends", false);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Friends");
+				Harness.OnUI(() => Tree(form).CreateGroupNode("Taken"));
+
+				foreach (string refused in new string[] { "", "Taken" })
+				{
+					Harness.Post(() => call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), refused)));
+					string error = Harness.AnswerMessageBox("OK");
+					Assert.Equal(refused == "" ? Harness.T("Error-BlankGroup") : Harness.T("Error-GroupExists").Replace("%GROUP%", "Taken"), error);
+				}
+				Harness.OnUI(() => call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), "Pals")));
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Pals");
+				Assert.Null(Harness.OnUI(() => Tree(form).GetGroupNode("Friends")));
+			}
+		}
+
+		[Fact]
+		public void RemovingAGroupTakesItOffItsContactsAndDropsTheNode()
+		{
+			using (Bob bob = new Bob())
+			{
+				ContactsForm form = AddAndApprove(bob);
+				drag(form, "Old", false);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Old");
+				Harness.Post(() =>
+				{
+					Tree(form).SelectedNode = Tree(form).GetGroupNode("Old");
+					form.GetType().GetMethod("onContextRemove", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+				});
+				Assert.Equal(Harness.T("Warn-Remove-Group").Replace("%GROUP%", "Old"), Harness.AnswerMessageBox("Yes"));
+				Harness.WaitFor(() => bobGroups().Length == 0 && Tree(form).GetGroupNode("Old") == null);
+			}
+		}
+	}
+}

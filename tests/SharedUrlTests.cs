@@ -1,0 +1,173 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using Zim;
+
+namespace Zim.Tests
+{
+	[Collection("Program")]
+	public class SharedUrls
+	{
+		public static ZimEventDialog WaitForAlert(string url)
+		{
+			ZimEventDialog found = null;
+			Harness.WaitFor(() =>
+			{
+				foreach (Form f in Application.OpenForms)
+					if (f is ZimEventDialog && ((ZimEventDialog) f).Url == url && f.Visible)
+						found = (ZimEventDialog) f;
+				return found != null;
+			});
+			return found;
+		}
+
+		public static string[] Actions(string url)
+		{
+			ArrayList actions = new ArrayList();
+			using (IDataReader r = Harness.Session.Storage.GetHistoryReader(0, 0, "9", url))
+				while (r.Read())
+					actions.Add(Convert.ToString(r["action"]));
+			return (string[]) actions.ToArray(typeof(string));
+		}
+
+		public static DownloadProgress Row(string url)
+		{
+			foreach (Control c in Harness.Session.UI.Progress.Controls.Find("", true))
+				;
+			return findRow(Harness.Session.UI.Progress, url);
+		}
+
+		private static DownloadProgress findRow(Control parent, string url)
+		{
+			foreach (Control c in parent.Controls)
+			{
+				if (c is DownloadProgress && ((DownloadProgress) c).Url == url)
+					return (DownloadProgress) c;
+				DownloadProgress found = findRow(c, url);
+				if (found != null)
+					return found;
+			}
+			return null;
+		}
+
+		/// <summary>Bob shares a URL; it is accepted from the alert and downloaded.</summary>
+		public static DownloadProgress ShareAndAccept(Bob bob, string url)
+		{
+			bob.Client.Message("alice@localhost", url);
+			ZimEventDialog alert = WaitForAlert(url);
+			Harness.OnUI(() => Harness.Click(alert, "acceptButton"));
+			DownloadProgress row = null;
+			Harness.WaitFor(() => (row = Row(url)) != null);
+			return row;
+		}
+
+		[Fact]
+		public void ASharedUrlIsQueuedAlertedAcceptedDownloadedAndLogged()
+		{
+			using (Bob bob = new Bob())
+			using (WebServer web = new WebServer())
+			{
+				web.Handler = c => WebServer.Send(c, "hello");
+				string url = web.Root + "shared.txt";
+				bob.Client.Message("alice@localhost", url);
+				ZimEventDialog alert = WaitForAlert(url);
+				Assert.EndsWith("bob", Harness.OnUI(() => Harness.Find(alert, "jidLabel").Text));
+				Assert.Single(Harness.Session.Storage.SearchQueue(url));
+				Harness.OnUI(() => Harness.Click(alert, "acceptButton"));
+				Harness.WaitFor(() => Array.IndexOf(Actions(url), "Done") >= 0);
+				Assert.Empty(Harness.Session.Storage.SearchQueue(url));
+				DownloadProgress row = Row(url);
+				Assert.True(Harness.OnUI(() => row.IsDone));
+				Assert.Equal("hello", File.ReadAllText(row.LocalFile));
+			}
+		}
+
+		[Fact]
+		public void AnAnswer401TriesTheLoginThenAsksAndDownloadsAgain()
+		{
+			using (Bob bob = new Bob())
+			using (WebServer web = new WebServer())
+			{
+				string wanted = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("carol:secret"));
+				web.Handler = c =>
+				{
+					if (c.Request.Headers["Authorization"] != wanted)
+					{
+						c.Response.StatusCode = 401;
+						c.Response.AddHeader("WWW-Authenticate", "Basic realm=\"test\"");
+						return;
+					}
+					WebServer.Send(c, "private");
+				};
+				string url = web.Root + "private/file.txt";
+				bob.Client.Message("alice@localhost", url);
+				ZimEventDialog alert = WaitForAlert(url);
+				Harness.OnUI(() => Harness.Click(alert, "acceptButton"));
+				WebCredentialsDialog dlg = Harness.WaitForForm<WebCredentialsDialog>();
+				string alice = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("alice:alicepw"));
+				Assert.Contains(web.Requests.ToArray(), r => ((string) r).EndsWith(alice));
+				Assert.Equal(web.Root + "private", Harness.OnUI(() => dlg.URL).TrimEnd('/'));
+				Harness.OnUI(() =>
+				{
+					dlg.User = "carol";
+					dlg.Password = "secret";
+					Harness.Click(dlg, "btnOK");
+				});
+				Harness.WaitFor(() => Array.IndexOf(Actions(url), "Done") >= 0);
+				Assert.Equal("private", File.ReadAllText(Row(url).LocalFile));
+			}
+		}
+
+		[Fact]
+		public void CancelStopsADownloadAsInterrupted()
+		{
+			using (Bob bob = new Bob())
+			using (WebServer web = new WebServer())
+			{
+				web.Handler = c =>
+				{
+					c.Response.ContentLength64 = 1 << 24;
+					byte[] chunk = new byte[4096];
+					for (int i = 0; i < 4096; i++)
+					{
+						c.Response.OutputStream.Write(chunk, 0, chunk.Length);
+						Thread.Sleep(50);
+					}
+				};
+				string url = web.Root + "big.bin";
+				DownloadProgress row = ShareAndAccept(bob, url);
+				Harness.WaitFor(() => row.Progress < 100 && Array.IndexOf(Actions(url), "Started") >= 0);
+				Harness.OnUI(() => Harness.Click(row, "button"));
+				Harness.WaitFor(() => Array.IndexOf(Actions(url), "Interrupted") >= 0);
+				Assert.True(Harness.OnUI(() => row.Cancelled && row.IsDone));
+			}
+		}
+
+		[Fact]
+		public void SaveKeepsTheFileInTheStoreAndClearRemovesTheRow()
+		{
+			using (Bob bob = new Bob())
+			using (WebServer web = new WebServer())
+			{
+				web.Handler = c => WebServer.Send(c, "keep me");
+				string url = web.Root + "keep.txt";
+				DownloadProgress row = ShareAndAccept(bob, url);
+				Harness.WaitFor(() => Array.IndexOf(Actions(url), "Done") >= 0);
+				Harness.OnUI(() => Harness.Click(row, "saveButton"));
+				Harness.WaitFor(() => Array.IndexOf(Actions(url), "Saved") >= 0);
+				long rowid = Harness.OnUI(() => row.RowId);
+				Assert.Equal("keep me", File.ReadAllText(Harness.Session.Storage.RetrieveFile(rowid)));
+				string file = row.LocalFile;
+				Harness.OnUI(() => Harness.Click(row, "clearButton"));
+				Assert.Null(Harness.OnUI(() => Row(url)));
+				Assert.False(File.Exists(file));
+			}
+		}
+	}
+}

@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Builds the program and its tests, starts Xvfb and a local prosody (accounts alice/alicepw and
+# bob/bobpw), runs the tests under Mono, and stops both after. Exits non-zero when a test fails.
+set -e
+cd "$(dirname "$0")/.."
+dotnet build tests/Zim.Tests.csproj -nologo -v q
+out=tests/bin/Debug/net48
+runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
+Xvfb :97 -screen 0 1024x768x24 > /dev/null 2>&1 &
+xvfb=$!
+export DISPLAY=:97
+bash tests/prosody.sh
+trap 'bash tests/prosody.sh stop; kill $xvfb 2>/dev/null || true' EXIT
+status=0
+# The start test ends the program it started, so it runs in a process of its own; each run has a
+# per-user folder of its own.
+for run in "-trait Run=Start" "-notrait Run=Start"; do
+	XDG_CONFIG_HOME=$(mktemp -d) mono "$runner" $out/Zim.Tests.dll -noshadow -parallel none $run || status=1
+done
+exit $status
