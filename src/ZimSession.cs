@@ -53,6 +53,9 @@ namespace Zim
 		{
 			ZimSession session = new ZimSession();
 			session.Connect(false);
+			// Under Mono a form with no client height gets a negative window height, and drawing
+			// its border stops the message loop: the tray form is given one pixel.
+			session.UI.ClientSize = new System.Drawing.Size(session.UI.ClientSize.Width, 1);
 			Application.Run(session.UI);
 			session.Client.Close();
 		}
@@ -315,7 +318,11 @@ namespace Zim
 		{
 			try
 			{
-				Process.Start(file);
+				// Mono runs a document as a program, so on Unix it is handed to the desktop's opener.
+				if (Environment.OSVersion.Platform == PlatformID.Unix)
+					Process.Start("xdg-open", "\"" + file + "\"");
+				else
+					Process.Start(file);
 			}
 			catch (Exception ex)
 			{

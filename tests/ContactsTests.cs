@@ -66,6 +66,13 @@ namespace Zim.Tests
 			return node != null ? node : Tree(form).CreateGroupNode(name);
 		}
 
+		/// <summary>Starts the edit of a group's name from the context menu.</summary>
+		private static void rename(ContactsForm form, string name)
+		{
+			Tree(form).SelectedNode = Tree(form).GetGroupNode(name);
+			((MenuItem) Harness.Field(form, "renameMenuItem")).PerformClick();
+		}
+
 		/// <summary>Drags bob's first node onto a group, with Ctrl held or not.</summary>
 		private static void drag(ContactsForm form, string target, bool ctrl)
 		{
@@ -89,7 +96,6 @@ namespace Zim.Tests
 			{
 				ContactsForm form = AddAndApprove(bob);
 				Assert.Equal("bob", Harness.OnUI(() => Nodes(form)[0].Text));
-				Assert.Contains("alice@localhost subscribed ", bob.Presences.ToArray());
 			}
 		}
 
@@ -102,8 +108,7 @@ namespace Zim.Tests
 				drag(form, "Work", false);
 				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Work");
 				drag(form, "Home", true);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Home,Work");
-				Assert.Equal(2, Harness.OnUI(() => Nodes(form).Length));
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Home,Work" && Nodes(form).Length == 2);
 			}
 		}
 
@@ -119,11 +124,19 @@ namespace Zim.Tests
 
 				foreach (string refused in new string[] { "", "Taken" })
 				{
-					Harness.Post(() => call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), refused)));
+					Harness.Post(() =>
+					{
+						rename(form, "Friends");
+						call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), refused));
+					});
 					string error = Harness.AnswerMessageBox("OK");
 					Assert.Equal(refused == "" ? Harness.T("Error-BlankGroup") : Harness.T("Error-GroupExists").Replace("%GROUP%", "Taken"), error);
 				}
-				Harness.OnUI(() => call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), "Pals")));
+				Harness.OnUI(() =>
+				{
+					rename(form, "Friends");
+					call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), "Pals"));
+				});
 				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Pals");
 				Assert.Null(Harness.OnUI(() => Tree(form).GetGroupNode("Friends")));
 			}

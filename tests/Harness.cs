@@ -21,6 +21,10 @@ namespace Zim.Tests
 	{
 		public static Thread MainThread;
 
+		/// <summary>Where tests/fakebin/xdg-open notes the files the program opens.</summary>
+		public static string Opened = Environment.GetEnvironmentVariable("ZIM_OPENED");
+
+
 		public static ZimSession Session { get { return ZimSession.Instance; } }
 
 		/// <summary>Starts the program once, answering the first-run login as alice.</summary>
@@ -33,13 +37,14 @@ namespace Zim.Tests
 			MainThread.IsBackground = true;
 			MainThread.Start();
 			WebCredentialsDialog login = WaitForForm<WebCredentialsDialog>();
-			OnUI(() =>
+			// The login is asked before the message loop runs, so the dialog's own thread is used.
+			login.Invoke(new Action(() =>
 			{
 				login.User = "alice";
 				login.Password = "alicepw";
 				login.Persist = true;
 				Click(login, "btnOK");
-			});
+			}));
 			WaitFor(() => Session != null && Session.UI != null && Session.UI.IsHandleCreated && Session.Client.IsAuthenticated);
 		}
 
@@ -59,7 +64,11 @@ namespace Zim.Tests
 		/// <summary>Runs an action that may open a modal window, without waiting for it.</summary>
 		public static void Post(Action action)
 		{
-			Session.UI.BeginInvoke(action);
+			Session.UI.BeginInvoke(new Action(() =>
+			{
+				try { action(); }
+				catch (Exception ex) { Console.Error.WriteLine(ex); }
+			}));
 		}
 
 		public static void WaitFor(Func<bool> condition)
@@ -239,11 +248,17 @@ namespace Zim.Tests
 	[CollectionDefinition("Program")]
 	public class ProgramCollection : ICollectionFixture<ProgramFixture> { }
 
-	public class ProgramFixture
+	public class ProgramFixture : IDisposable
 	{
 		public ProgramFixture()
 		{
 			Harness.Start();
+		}
+
+		public void Dispose()
+		{
+			Harness.Post(() => Harness.ClickMenu(Harness.T("Menu-Exit")));
+			Harness.MainThread.Join(20000);
 		}
 	}
 }

@@ -38,8 +38,6 @@ namespace Zim.Tests
 
 		public static DownloadProgress Row(string url)
 		{
-			foreach (Control c in Harness.Session.UI.Progress.Controls.Find("", true))
-				;
 			return findRow(Harness.Session.UI.Progress, url);
 		}
 
@@ -64,6 +62,7 @@ namespace Zim.Tests
 			Harness.OnUI(() => Harness.Click(alert, "acceptButton"));
 			DownloadProgress row = null;
 			Harness.WaitFor(() => (row = Row(url)) != null);
+			Harness.OnUI(() => Harness.ClickMenu(Harness.T("Menu-Zim-Downloads")));
 			return row;
 		}
 
@@ -81,6 +80,7 @@ namespace Zim.Tests
 				Assert.Single(Harness.Session.Storage.SearchQueue(url));
 				Harness.OnUI(() => Harness.Click(alert, "acceptButton"));
 				Harness.WaitFor(() => Array.IndexOf(Actions(url), "Done") >= 0);
+				Harness.WaitFor(() => File.Exists(Harness.Opened) && File.ReadAllText(Harness.Opened).Contains("shared.txt"));
 				Assert.Empty(Harness.Session.Storage.SearchQueue(url));
 				DownloadProgress row = Row(url);
 				Assert.True(Harness.OnUI(() => row.IsDone));

@@ -43,6 +43,7 @@ namespace Zim.Tests
 				Harness.Post(() => Harness.ClickMenu(Harness.T("Menu-Tools"), Harness.T("Menu-Login")));
 				WebCredentialsDialog login = Harness.WaitForForm<WebCredentialsDialog>();
 				Harness.OnUI(() => Harness.Click(login, "btnCancel"));
+				Harness.WaitFor(() => Harness.FindForm<WebCredentialsDialog>() == null);
 
 				string vault = (string) Harness.Field(Harness.Session.Storage, "tempVault");
 				Assert.True(Directory.Exists(vault));
