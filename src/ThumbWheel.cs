@@ -218,15 +218,15 @@ namespace Zim
                 int lastValue = v;
                 v = value;
 
-                // Max 0 pins the value to 0 and also avoids a modulo by zero below. Otherwise the
-                // value wraps into 0..max: with max 10, -1 becomes 9 and 11 becomes 1, while 10
-                // itself is kept.
+                // Max 0 pins the value to 0. Otherwise the value wraps into 0..max, a cycle of
+                // max + 1 values: with max 10, -1 becomes 10 and 11 becomes 0, so one notch past
+                // an end moves by one.
                 if (max == 0)
                     v = 0;
                 else if (v < 0)
-                    v = max + v % max;
+                    v = max + 1 + v % (max + 1);
                 else if(v > max)
-                    v %= max;
+                    v %= max + 1;
 
                 // Listeners hear only about real changes, so re-assigning the same value is
                 // silent.
