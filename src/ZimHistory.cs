@@ -384,9 +384,14 @@ namespace Zim
 		}
 
 		/// <summary>
-		/// Any change to stored history reloads the current page.
+		/// Any change to stored history reloads the current page, on the window's thread: downloads
+		/// log from their own threads.
 		/// </summary>
 		private void OnHistoryChanged(object sender, EventArgs e) {
+			if (InvokeRequired) {
+				BeginInvoke(new EventHandler(OnHistoryChanged), new object[] { sender, e });
+				return;
+			}
 			Populate();
 		}
 

@@ -66,11 +66,16 @@ namespace Zim.Tests
 			return node != null ? node : Tree(form).CreateGroupNode(name);
 		}
 
-		/// <summary>Starts the edit of a group's name from the context menu.</summary>
-		private static void rename(ContactsForm form, string name)
+		/// <summary>Renames a group as a user does: the context menu's Rename, the new name typed,
+		/// and Enter.</summary>
+		private static void rename(ContactsForm form, string name, string typed)
 		{
-			Tree(form).SelectedNode = Tree(form).GetGroupNode(name);
+			RosterTree tree = Tree(form);
+			TreeNode node = tree.GetGroupNode(name);
+			tree.SelectedNode = node;
 			((MenuItem) Harness.Field(form, "renameMenuItem")).PerformClick();
+			((TextBox) typeof(TreeView).GetField("edit_text_box", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tree)).Text = typed;
+			node.EndEdit(false);
 		}
 
 		/// <summary>Drags bob's first node onto a group, with Ctrl held or not.</summary>
@@ -81,8 +86,18 @@ namespace Zim.Tests
 				RosterTree tree = Tree(form);
 				tree.ExpandAll();
 				TreeNode to = group(form, target);
-				Rectangle b = to.Bounds;
-				Point p = tree.PointToScreen(new Point(b.X + b.Width / 2, b.Y + b.Height / 2));
+				Point p = Point.Empty;
+				// The tree lays out scrolled nodes lazily: wait until the point hits the group.
+				for (int i = 0; i < 50; i++)
+				{
+					to.EnsureVisible();
+					Application.DoEvents();
+					Rectangle b = to.Bounds;
+					p = tree.PointToScreen(new Point(b.X + b.Width / 2, b.Y + b.Height / 2));
+					if (tree.GetNodeAt(tree.PointToClient(p)) == to)
+						break;
+					System.Threading.Thread.Sleep(20);
+				}
 				DragEventArgs e = new DragEventArgs(new DataObject(Nodes(form)[0]), ctrl ? 8 : 0, p.X, p.Y, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
 				call(form, "roster_DragOver", e);
 				call(form, "roster_DragDrop", e);
@@ -105,40 +120,34 @@ namespace Zim.Tests
 			using (Bob bob = new Bob())
 			{
 				ContactsForm form = AddAndApprove(bob);
-				drag(form, "Work", false);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Work");
-				drag(form, "Home", true);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Home,Work" && Nodes(form).Length == 2);
+				string home = "Home " + DateTime.Now.Ticks, work = "Work " + DateTime.Now.Ticks;
+				drag(form, work, false);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == work);
+				drag(form, home, true);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == home + "," + work && Nodes(form).Length == 2);
 			}
 		}
 
 		[Fact]
 		public void RenamingAGroupMovesItsContactsAndRefusesBlankOrTakenNames()
 		{
+			string friends = "Friends " + DateTime.Now.Ticks, pals = "Pals " + DateTime.Now.Ticks, taken = "Taken " + DateTime.Now.Ticks;
 			using (Bob bob = new Bob())
 			{
 				ContactsForm form = AddAndApprove(bob);
-				drag(form, "Friends", false);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Friends");
-				Harness.OnUI(() => Tree(form).CreateGroupNode("Taken"));
+				drag(form, friends, false);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == friends);
+				Harness.OnUI(() => Tree(form).CreateGroupNode(taken));
 
-				foreach (string refused in new string[] { "", "Taken" })
+				foreach (string refused in new string[] { "", taken })
 				{
-					Harness.Post(() =>
-					{
-						rename(form, "Friends");
-						call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), refused));
-					});
+					Harness.Post(() => rename(form, friends, refused));
 					string error = Harness.AnswerMessageBox("OK");
-					Assert.Equal(refused == "" ? Harness.T("Error-BlankGroup") : Harness.T("Error-GroupExists").Replace("%GROUP%", "Taken"), error);
+					Assert.Equal(refused == "" ? Harness.T("Error-BlankGroup") : Harness.T("Error-GroupExists").Replace("%GROUP%", taken), error);
 				}
-				Harness.OnUI(() =>
-				{
-					rename(form, "Friends");
-					call(form, "roster_AfterLabelEdit", new NodeLabelEditEventArgs(Tree(form).GetGroupNode("Friends"), "Pals"));
-				});
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Pals");
-				Assert.Null(Harness.OnUI(() => Tree(form).GetGroupNode("Friends")));
+				Harness.Post(() => rename(form, friends, pals));
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == pals);
+				Assert.Null(Harness.OnUI(() => Tree(form).GetGroupNode(friends)));
 			}
 		}
 
@@ -148,15 +157,16 @@ namespace Zim.Tests
 			using (Bob bob = new Bob())
 			{
 				ContactsForm form = AddAndApprove(bob);
-				drag(form, "Old", false);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == "Old");
+				string old = "Old " + DateTime.Now.Ticks;
+				drag(form, old, false);
+				Harness.WaitFor(() => string.Join(",", bobGroups()) == old);
 				Harness.Post(() =>
 				{
-					Tree(form).SelectedNode = Tree(form).GetGroupNode("Old");
+					Tree(form).SelectedNode = Tree(form).GetGroupNode(old);
 					form.GetType().GetMethod("onContextRemove", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
 				});
-				Assert.Equal(Harness.T("Warn-Remove-Group").Replace("%GROUP%", "Old"), Harness.AnswerMessageBox("Yes"));
-				Harness.WaitFor(() => bobGroups().Length == 0 && Tree(form).GetGroupNode("Old") == null);
+				Assert.Equal(Harness.T("Warn-Remove-Group").Replace("%GROUP%", old), Harness.AnswerMessageBox("Yes"));
+				Harness.WaitFor(() => bobGroups().Length == 0 && Tree(form).GetGroupNode(old) == null);
 			}
 		}
 	}

@@ -117,6 +117,7 @@ namespace Zim.Tests
 		public static string AnswerMessageBox(string button)
 		{
 			string text = null;
+			Form box = null;
 			WaitFor(() =>
 			{
 				foreach (Form f in Application.OpenForms)
@@ -127,11 +128,13 @@ namespace Zim.Tests
 							if (c is Button && c.Text == button)
 							{
 								((Button) c).PerformClick();
+								box = f;
 								return true;
 							}
 					}
 				return false;
 			});
+			WaitFor(() => box.IsDisposed || !box.Visible);
 			return text;
 		}
 

@@ -16,6 +16,6 @@ export PATH="$PWD/tests/fakebin:$PATH" ZIM_OPENED=$(mktemp)
 # The start test ends the program it started, so it runs in a process of its own; each run has a
 # per-user folder of its own.
 for run in "-trait Run=Start" "-notrait Run=Start"; do
-	XDG_CONFIG_HOME=$(mktemp -d) mono $out/xunit.console.exe $out/Zim.Tests.dll -noshadow -noappdomain -parallel none $run || status=1
+	XDG_CONFIG_HOME=$(mktemp -d) timeout 900 mono $out/xunit.console.exe $out/Zim.Tests.dll -noshadow -noappdomain -parallel none $run || status=1
 done
 exit $status
