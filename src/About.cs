@@ -127,8 +127,10 @@ namespace Zim
 		{
 			LanguageSettings ls = ZimSession.Instance.Languages;
 			this.Text = ls.TranslationFor("About-Title", "About");
-			lblProduct.Text = Application.ProductName;
-			lblVersion.Text = ls.TranslationFor("About-Version", "Version %VERSION%").Replace("%VERSION%", Application.ProductVersion);
+			// The program's own assembly names it, whichever program loaded it.
+			System.Reflection.Assembly zim = typeof(About).Assembly;
+			lblProduct.Text = ((System.Reflection.AssemblyProductAttribute) Attribute.GetCustomAttribute(zim, typeof(System.Reflection.AssemblyProductAttribute))).Product;
+			lblVersion.Text = ls.TranslationFor("About-Version", "Version %VERSION%").Replace("%VERSION%", zim.GetName().Version.ToString());
 			btnOK.Text = ls.TranslationFor("Button-OK", btnOK.Text);
 			this.Icon = new Icon(Path.Combine(ZimConfig.Instance.InstallPath, "Zim.ico"));
 			picIcon.Image = new Icon(this.Icon, 32, 32).ToBitmap();

@@ -78,6 +78,26 @@ namespace Zim.Tests
 			node.EndEdit(false);
 		}
 
+		/// <summary>Drags bob's node onto a group until the server's answer shows: a roster push
+		/// that lands during the drag can take the dragged node away.</summary>
+		private static void drag(ContactsForm form, string target, bool ctrl, Func<bool> done)
+		{
+			for (int i = 0; ; i++)
+			{
+				drag(form, target, ctrl);
+				try
+				{
+					Harness.WaitFor(done, 5);
+					return;
+				}
+				catch (Exception)
+				{
+					if (i == 3)
+						throw;
+				}
+			}
+		}
+
 		/// <summary>Drags bob's first node onto a group, with Ctrl held or not.</summary>
 		private static void drag(ContactsForm form, string target, bool ctrl)
 		{
@@ -121,10 +141,8 @@ namespace Zim.Tests
 			{
 				ContactsForm form = AddAndApprove(bob);
 				string home = "Home " + DateTime.Now.Ticks, work = "Work " + DateTime.Now.Ticks;
-				drag(form, work, false);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == work);
-				drag(form, home, true);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == home + "," + work && Nodes(form).Length == 2);
+				drag(form, work, false, () => string.Join(",", bobGroups()) == work);
+				drag(form, home, true, () => string.Join(",", bobGroups()) == home + "," + work && Nodes(form).Length == 2);
 			}
 		}
 
@@ -135,8 +153,7 @@ namespace Zim.Tests
 			using (Bob bob = new Bob())
 			{
 				ContactsForm form = AddAndApprove(bob);
-				drag(form, friends, false);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == friends);
+				drag(form, friends, false, () => string.Join(",", bobGroups()) == friends);
 				Harness.OnUI(() => Tree(form).CreateGroupNode(taken));
 
 				foreach (string refused in new string[] { "", taken })
@@ -158,8 +175,7 @@ namespace Zim.Tests
 			{
 				ContactsForm form = AddAndApprove(bob);
 				string old = "Old " + DateTime.Now.Ticks;
-				drag(form, old, false);
-				Harness.WaitFor(() => string.Join(",", bobGroups()) == old);
+				drag(form, old, false, () => string.Join(",", bobGroups()) == old);
 				Harness.Post(() =>
 				{
 					Tree(form).SelectedNode = Tree(form).GetGroupNode(old);

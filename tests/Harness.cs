@@ -76,9 +76,14 @@ namespace Zim.Tests
 			WaitFor(condition, true);
 		}
 
-		private static void WaitFor(Func<bool> condition, bool onUI)
+		public static void WaitFor(Func<bool> condition, int seconds)
 		{
-			DateTime end = DateTime.Now.AddSeconds(20);
+			WaitFor(condition, true, seconds);
+		}
+
+		private static void WaitFor(Func<bool> condition, bool onUI, int seconds = 20)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
 			while (true)
 			{
 				bool ok = false;
@@ -157,6 +162,8 @@ namespace Zim.Tests
 		/// <summary>Clicks the tray menu item at that path of texts.</summary>
 		public static void ClickMenu(params string[] path)
 		{
+			// Opening the tray menu rebuilds it.
+			Session.UI.GetType().GetMethod("presenceMenu_Popup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Session.UI, new object[] { null, EventArgs.Empty });
 			Menu menu = ((NotifyIconEx) Field(Session.UI, "notifyIcon")).ContextMenu;
 			foreach (string text in path)
 			{
