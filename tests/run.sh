@@ -5,6 +5,7 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build tests/Zim.Tests.csproj -nologo -v q
 out=tests/bin/Debug/net48
+pgrep -f "Xvfb :97" > /dev/null || rm -f /tmp/.X97-lock /tmp/.X11-unix/X97
 Xvfb :97 -screen 0 1024x768x24 > /dev/null 2>&1 &
 xvfb=$!
 export DISPLAY=:97
