@@ -78,6 +78,13 @@ namespace Zim.Tests
 			node.EndEdit(false);
 		}
 
+		/// <summary>Whether the tree shows bob under that group alone.</summary>
+		private static bool inTree(ContactsForm form, string group)
+		{
+			RosterTree.ItemNode[] nodes = Nodes(form);
+			return nodes.Length == 1 && nodes[0].Parent.Text == group;
+		}
+
 		/// <summary>Drags bob's node onto a group until the server's answer shows: a roster push
 		/// that lands during the drag can take the dragged node away.</summary>
 		private static void drag(ContactsForm form, string target, bool ctrl, Func<bool> done)
@@ -141,7 +148,7 @@ namespace Zim.Tests
 			{
 				ContactsForm form = AddAndApprove(bob);
 				string home = "Home " + DateTime.Now.Ticks, work = "Work " + DateTime.Now.Ticks;
-				drag(form, work, false, () => string.Join(",", bobGroups()) == work);
+				drag(form, work, false, () => string.Join(",", bobGroups()) == work && inTree(form, work));
 				drag(form, home, true, () => string.Join(",", bobGroups()) == home + "," + work && Nodes(form).Length == 2);
 			}
 		}
@@ -153,7 +160,7 @@ namespace Zim.Tests
 			using (Bob bob = new Bob())
 			{
 				ContactsForm form = AddAndApprove(bob);
-				drag(form, friends, false, () => string.Join(",", bobGroups()) == friends);
+				drag(form, friends, false, () => string.Join(",", bobGroups()) == friends && inTree(form, friends));
 				Harness.OnUI(() => Tree(form).CreateGroupNode(taken));
 
 				foreach (string refused in new string[] { "", taken })
@@ -175,7 +182,7 @@ namespace Zim.Tests
 			{
 				ContactsForm form = AddAndApprove(bob);
 				string old = "Old " + DateTime.Now.Ticks;
-				drag(form, old, false, () => string.Join(",", bobGroups()) == old);
+				drag(form, old, false, () => string.Join(",", bobGroups()) == old && inTree(form, old));
 				Harness.Post(() =>
 				{
 					Tree(form).SelectedNode = Tree(form).GetGroupNode(old);
