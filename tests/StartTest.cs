@@ -43,7 +43,8 @@ namespace Zim.Tests
 				Harness.Post(() => Harness.ClickMenu(Harness.T("Menu-Tools"), Harness.T("Menu-Login")));
 				WebCredentialsDialog login = Harness.WaitForForm<WebCredentialsDialog>();
 				Harness.OnUI(() => Harness.Click(login, "btnCancel"));
-				Harness.WaitFor(() => Harness.FindForm<WebCredentialsDialog>() == null);
+				// Exit is asked once the dialog's own message loop has ended, as a user would.
+				Harness.WaitFor(() => !login.Modal);
 
 				string vault = (string) Harness.Field(Harness.Session.Storage, "tempVault");
 				Assert.True(Directory.Exists(vault));
