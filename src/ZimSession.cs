@@ -215,9 +215,16 @@ namespace Zim
 				return;
 			}
 			storage.EnqueueDownload(body, from);
-			Item item = rosterManager[msg.From];
-			string[] groups = item == null ? new string[0] : item.GetGroups();
-			new ZimEventDialog(bare(from), String.Join(", ", groups), body, null, new EventHandler(eventDialog_Closed), ui);
+			new ZimEventDialog(bare(from), String.Join(", ", groupsOf(msg.From)), body, null, new EventHandler(eventDialog_Closed), ui);
+		}
+
+		/// <summary>
+		/// The contact's groups on the roster; none when it is not on the roster.
+		/// </summary>
+		private string[] groupsOf(JID jid)
+		{
+			Item item = rosterManager[jid];
+			return item == null ? new string[0] : item.GetGroups();
 		}
 
 		private void eventDialog_Closed(object sender, EventArgs e)
@@ -236,8 +243,7 @@ namespace Zim
 			}
 			else if (dlg.DialogResult == DialogResult.Ignore)
 			{
-				Item item = rosterManager[new JID(dlg.JID)];
-				string[] groups = item == null ? new string[0] : item.GetGroups();
+				string[] groups = groupsOf(new JID(dlg.JID));
 				ui.ZimQueue.Show();
 				ui.ZimQueue.SelectGroup(groups.Length > 0 ? groups[0] : null);
 				ui.ZimQueue.Activate();
