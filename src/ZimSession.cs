@@ -52,10 +52,10 @@ namespace Zim
 		public static void Main(string[] args)
 		{
 			ZimSession session = new ZimSession();
-			session.Connect(false);
 			// Under Mono a form with no client height gets a negative window height, and drawing
 			// its border stops the message loop: the tray form is given one pixel.
 			session.UI.ClientSize = new System.Drawing.Size(session.UI.ClientSize.Width, 1);
+			session.Connect(false);
 			Application.Run(session.UI);
 			session.Client.Close();
 		}

@@ -30,6 +30,13 @@ namespace Zim.Tests
 		/// <summary>Starts the program once, answering the first-run login as alice.</summary>
 		public static void Start()
 		{
+			Start(false);
+		}
+
+		/// <summary>Starts the program once; with emptyUserFirst, the first-run login is first
+		/// answered with no user, its error box is answered, and alice signs in from Tools > Login.</summary>
+		public static void Start(bool emptyUserFirst)
+		{
 			if (MainThread != null)
 				return;
 			MainThread = new Thread(() => ZimSession.Main(new string[0]));
@@ -37,6 +44,13 @@ namespace Zim.Tests
 			MainThread.IsBackground = true;
 			MainThread.Start();
 			WebCredentialsDialog login = WaitForForm<WebCredentialsDialog>();
+			if (emptyUserFirst)
+			{
+				login.Invoke(new Action(() => Click(login, "btnOK")));
+				Assert.Contains("Invalid JID", AnswerMessageBox("OK"));
+				Post(() => ClickMenu(T("Menu-Tools"), T("Menu-Login")));
+				login = WaitForForm<WebCredentialsDialog>();
+			}
 			// The login is asked before the message loop runs, so the dialog's own thread is used.
 			login.Invoke(new Action(() =>
 			{

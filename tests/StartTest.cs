@@ -11,13 +11,14 @@ namespace Zim.Tests
 	public class StartTest
 	{
 		/// <summary>
-		/// The first start asks for the login and signs in; the tray menu opens every window; a
-		/// presence chosen is seen by bob; Exit ends Main and deletes the managed temp files.
+		/// The first start asks for the login; an empty user is refused with an error box and the
+		/// program goes on, offline; Tools > Login signs in; the tray menu opens every window; a
+		/// presence chosen is seen by bob; Exit ends Main, deletes the managed temp files and disposes the tray icon.
 		/// </summary>
 		[Fact, Trait("Run", "Start")]
 		public void StartsSignsInOpensEveryWindowAndExits()
 		{
-			Harness.Start();
+			Harness.Start(true);
 			Assert.Equal("alice", Harness.Session.Storage.GetPref("jabber.user"));
 			using (Bob bob = new Bob())
 			{
@@ -51,6 +52,8 @@ namespace Zim.Tests
 				Harness.Post(() => Harness.ClickMenu(Harness.T("Menu-Exit")));
 				Assert.True(Harness.MainThread.Join(20000), "Main did not return");
 				Assert.False(Directory.Exists(vault));
+				// The tray icon is disposed while the program ends, not by its finalizer after X has gone.
+				Assert.Null(Harness.Field(Harness.Field(Harness.Session.UI, "notifyIcon"), "notifyIcon"));
 				Harness.WaitFor(() => bob.Presences.Contains("alice@localhost unavailable "));
 			}
 		}
