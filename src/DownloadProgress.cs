@@ -199,7 +199,7 @@ namespace Zim
 			this.clearButton.FlatStyle = System.Windows.Forms.FlatStyle.System;
 			this.clearButton.Location = new System.Drawing.Point(56, 42);
 			this.clearButton.Name = "clearButton";
-			this.clearButton.Size = new System.Drawing.Size(64, 20);
+			this.clearButton.Size = new System.Drawing.Size(64, 22);
 			this.clearButton.TabIndex = 8;
 			this.clearButton.Text = "Clear";
 			this.clearButton.Click += new System.EventHandler(this.clearButton_Click);
@@ -211,7 +211,7 @@ namespace Zim
 			this.button.FlatStyle = System.Windows.Forms.FlatStyle.System;
 			this.button.Location = new System.Drawing.Point(136, 42);
 			this.button.Name = "button";
-			this.button.Size = new System.Drawing.Size(64, 20);
+			this.button.Size = new System.Drawing.Size(64, 22);
 			this.button.TabIndex = 9;
 			this.button.Text = "Cancel";
 			this.button.Click += new System.EventHandler(this.button_Click);
@@ -224,7 +224,7 @@ namespace Zim
 			this.saveButton.FlatStyle = System.Windows.Forms.FlatStyle.System;
 			this.saveButton.Location = new System.Drawing.Point(216, 42);
 			this.saveButton.Name = "saveButton";
-			this.saveButton.Size = new System.Drawing.Size(64, 20);
+			this.saveButton.Size = new System.Drawing.Size(64, 22);
 			this.saveButton.TabIndex = 10;
 			this.saveButton.Text = "Save";
 			this.saveButton.Click += new System.EventHandler(this.saveButton_Click);

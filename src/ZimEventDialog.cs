@@ -63,8 +63,7 @@ namespace Zim
 			jidLabel.Text = (groups!= null && groups.Length>0)? groups+": "+mail : mail;
 			this.jid = jid;
 			linkLabel.Text = url;
-			Rectangle scr = Screen.GetWorkingArea(this);
-			DesktopLocation = new Point(scr.Right-Width, scr.Bottom-Height);
+			Load += new EventHandler(ZimEventDialog_Load);
 			Closed += onClosed;
 			Show();
 			// ui is set after Show and just before play, which reads ui.SoundInterval.
@@ -73,6 +72,15 @@ namespace Zim
 		}
 
 		private ZimUI ui;
+
+		/// <summary>
+		/// Placed in the bottom-right corner on Load, once Mono has scaled the form to its font.
+		/// </summary>
+		private void ZimEventDialog_Load(object sender, EventArgs e)
+		{
+			Rectangle scr = Screen.GetWorkingArea(this);
+			DesktopLocation = new Point(scr.Right-Width, scr.Bottom-Height);
+		}
 		
 		/// <summary>
 		/// Clean up any resources being used.
@@ -194,7 +202,7 @@ namespace Zim
 			this.Controls.Add(this.linkLabel);
 			this.Controls.Add(this.invitesLabel);
 			this.Controls.Add(this.jidLabel);
-			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
+			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.Name = "ZimEventDialog";

@@ -26,7 +26,7 @@ namespace Zim
 
 		// rowid -> DownloadProgress
 		private Hashtable rows = new Hashtable();
-		// rowids of the rows the user cleared; later updates for them make no new row.
+		// rowid -> file of the rows the user cleared; later updates for that file make no new row.
 		private Hashtable cleared = new Hashtable();
 		// True once AllDone was raised for the present rows; a new row makes it false again.
 		private bool allDoneRaised = false;
@@ -100,9 +100,17 @@ namespace Zim
 		/// </summary>
 		public bool UpdateDownload(long rowid, string url, string file, int percent)
 		{
-			if (cleared.ContainsKey(rowid)) return true;
+			if (cleared.ContainsKey(rowid) && (string)cleared[rowid] == file) return true;
 
 			DownloadProgress row = (DownloadProgress)rows[rowid];
+			// SQLite gives the id of a removed history entry to the next download: a finished
+			// row of another file under that id is replaced by a row of its own.
+			if (row != null && row.IsDone && file != null && row.LocalFile != file)
+			{
+				rows.Remove(rowid);
+				removeRow(row);
+				row = null;
+			}
 			if (row == null)
 			{
 				row = new DownloadProgress();
@@ -160,7 +168,7 @@ namespace Zim
 			DownloadProgress row = (DownloadProgress)sender;
 			if (!row.IsDone) row.Cancelled = true;
 			rows.Remove(row.RowId);
-			cleared[row.RowId] = true;
+			cleared[row.RowId] = row.LocalFile;
 			row.Visible = false;
 			if (IsHandleCreated)
 				BeginInvoke(new RowDelegate(removeRow), new object[] { row });

@@ -149,6 +149,46 @@ namespace Zim.Tests
 			}
 		}
 
+		/// <summary>Removes the newest history entry of that URL in the history window.</summary>
+		private static void removeFromHistory(string url)
+		{
+			Harness.OnUI(() => Harness.ClickMenu(Harness.T("Menu-Zim-History")));
+			ZimHistory history = Harness.WaitForForm<ZimHistory>();
+			Harness.OnUI(() =>
+			{
+				Harness.Find(history, "txtSearch").Text = url;
+				((ListView) Harness.Field(history, "listView")).Items[0].Selected = true;
+			});
+			Harness.Post(() => Harness.Click(history, "btnRemove"));
+			Harness.AnswerMessageBox("Yes");
+			Harness.WaitFor(() => Actions(url).Length == 0);
+		}
+
+		[Fact]
+		public void ADownloadGivenTheIdOfARemovedHistoryEntryGetsItsOwnRowAndEndsDone()
+		{
+			using (Bob bob = new Bob())
+			using (WebServer web = new WebServer())
+			{
+				web.Handler = c => WebServer.Send(c, c.Request.Url.AbsolutePath);
+				string first = web.Root + "first.txt", second = web.Root + "second.txt", third = web.Root + "third.txt";
+				DownloadProgress firstRow = ShareAndAccept(bob, first);
+				Harness.WaitFor(() => Array.IndexOf(Actions(first), "Done") >= 0);
+				removeFromHistory(first);
+				DownloadProgress secondRow = ShareAndAccept(bob, second);
+				Harness.WaitFor(() => Array.IndexOf(Actions(second), "Done") >= 0);
+				Assert.Equal(Harness.OnUI(() => firstRow.RowId), Harness.OnUI(() => secondRow.RowId));
+				Assert.Equal("/second.txt", File.ReadAllText(secondRow.LocalFile));
+
+				// A row the user cleared does not stop the next download under its id either.
+				Harness.OnUI(() => Harness.Click(secondRow, "clearButton"));
+				removeFromHistory(second);
+				DownloadProgress thirdRow = ShareAndAccept(bob, third);
+				Harness.WaitFor(() => Array.IndexOf(Actions(third), "Done") >= 0);
+				Assert.Equal(Harness.OnUI(() => firstRow.RowId), Harness.OnUI(() => thirdRow.RowId));
+			}
+		}
+
 		[Fact]
 		public void SaveKeepsTheFileInTheStoreAndClearRemovesTheRow()
 		{
