@@ -135,7 +135,7 @@ namespace Zim
 			this.numStep.Name = "numStep";
 			this.numStep.Size = new System.Drawing.Size(56, 20);
 			this.numStep.TabIndex = 5;
-			this.numStep.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
+			this.numStep.TextAlign = System.Windows.Forms.HorizontalAlignment.Left;
 			this.numStep.ValueChanged += new System.EventHandler(this.numStep_ValueChanged);
 			// 
 			// Paginator

@@ -123,7 +123,7 @@ namespace Zim
             this.colDate,
             this.colSize,
             this.colType});
-            this.listView.ForeColor = System.Drawing.SystemColors.Info;
+            this.listView.ForeColor = System.Drawing.SystemColors.InfoText;
             this.listView.FullRowSelect = true;
             this.listView.LabelWrap = false;
             this.listView.Location = new System.Drawing.Point(0, 0);
