@@ -75,6 +75,8 @@ namespace Zim
 
 		/// <summary>
 		/// Placed in the bottom-right corner on Load, once Mono has scaled the form to its font.
+		/// The border is FixedSingle: Mono draws a tool window without text or control box with a
+		/// caption that its size leaves no room for, which cut the buttons off.
 		/// </summary>
 		private void ZimEventDialog_Load(object sender, EventArgs e)
 		{
