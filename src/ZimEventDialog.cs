@@ -80,8 +80,7 @@ namespace Zim
 		/// </summary>
 		private void ZimEventDialog_Load(object sender, EventArgs e)
 		{
-			Rectangle scr = Screen.GetWorkingArea(this);
-			DesktopLocation = new Point(scr.Right-Width, scr.Bottom-Height);
+			ZimUI.SetWindowPos(this);
 		}
 		
 		/// <summary>
