@@ -469,6 +469,8 @@ namespace Zim
 			{
 				dragged = (RosterTree.ItemNode) e.Item;
 				roster.DoDragDrop(e.Item, DragDropEffects.Copy | DragDropEffects.Move);
+				// DoDragDrop returns once the drop or cancel is done, so the drag is over.
+				dragged = null;
 			}
 			else
 				dragged = null;
@@ -498,8 +500,8 @@ namespace Zim
 		
 		private void roster_DragDrop(object sender, DragEventArgs e)
 		{
-			// Bails out only when neither the data object holds an ItemNode nor a drag was started
-			// here; if dragged is set but the data lacks an ItemNode, ni below is null.
+			// Bails out only when neither the data object holds an ItemNode nor a drag started here
+			// is under way; dragged is cleared when that drag ends.
 			if(!e.Data.GetDataPresent(typeof(RosterTree.ItemNode)) && dragged == null)
 				return;
 			TreeNode targetNode = roster.GetNodeAt(roster.PointToClient(new Point(e.X, e.Y)));

@@ -129,9 +129,10 @@ namespace Zim
 
 					com.CommandText = "INSERT OR IGNORE INTO jids_groups (jid, [group]) VALUES (@jid, @group)";
 					com.Parameters.Add("@jid", jid);
+					SQLiteParameter p = com.Parameters.Add("@group", DbType.String);
 					foreach (string group in groups)
 					{
-						com.Parameters.Add("@group", group);
+						p.Value = group;
 						com.ExecuteNonQuery();
 					}
 				}
@@ -356,7 +357,7 @@ namespace Zim
 					try
 					{
 						string val = (string) com.ExecuteScalar();
-						if (val == null) val = defValue;
+						if (val == null) return defValue;
 						prefsCache[key] = val;
 						return val;
 					}
@@ -588,7 +589,7 @@ namespace Zim
 									Directory.CreateDirectory(tempDir);
 								}
 								path = Path.Combine(tempDir, Path.GetFileName(Convert.ToString(r[0])));
-								using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
+								using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write))
 								{
 									using (BinaryWriter w = new BinaryWriter(fs))
 									{
@@ -619,6 +620,7 @@ namespace Zim
 							catch (Exception ex)
 							{
 								Console.WriteLine(ex);
+								path = null;
 							}
 						}
 					}

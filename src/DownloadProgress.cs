@@ -308,7 +308,7 @@ namespace Zim
 		{
 			// The same button cancels while running and opens the file once finished, matching the
 			// text set by done().
-			if(progressBar.Value<100){
+			if(!isDone){
 				Cancelled = true; 
 			}else{
 				try{
@@ -330,6 +330,8 @@ namespace Zim
 				lblSaved.Visible = true;
 			}catch{
 				ZimSession.Instance.UI.ShowTranslatedError("Error-Cannot-Write");
+				saveButton.Enabled = true;
+				saveButton.Cursor = Cursors.Default;
 			} 
 
 		}

@@ -59,7 +59,7 @@ namespace Zim
 			get {
 				if (m_strCurrFlagPath == null)
 				{
-					m_strCurrFlagPath = UnknownFlagPath;
+					return UnknownFlagPath;
 				}
 				return m_strCurrFlagPath;
 			}
@@ -112,6 +112,7 @@ public System.Drawing.Bitmap CurrentFlagImage {
 			m_iconsPaths = new ArrayList();
 			m_translations = new Hashtable();
 			m_bmpCurrFlag = null;
+			m_strCurrFlagPath = null;
 
 			XmlTextReader xReader = null;
 			try{
@@ -246,8 +247,8 @@ public System.Drawing.Bitmap CurrentFlagImage {
 							m_translations[strKey] = xReader.Value;
 						} catch { }
 					}
-					xReader.Close();
 				}
+				xReader.Close();
 			}
 			catch(Exception e)
 			{

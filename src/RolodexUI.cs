@@ -40,7 +40,7 @@ namespace Zim
 		private bool searchEnabled = false;
 		private bool searchTyping = false;
         /// <summary>
-        /// This is set when an item drag starts and cleared when a drop ends early.
+        /// This is set when an item drag starts and cleared when that drag ends.
         /// </summary>
         private ListViewItem draggedItem;
 
@@ -292,14 +292,14 @@ namespace Zim
             for (int i = 0; i < count; i++)
             {
                 // The index wraps into 0..count-1. With count 5 and offset 2, i = 4 gives 1. With
-                // offset -2, i = 0 gives 5 + (-2 % 6) = 3.
+                // offset -2, i = 0 gives (5 + -2 % 5) % 5 = 3, and with offset -5 it gives 0.
                 int index = i + offset;
 
                 if (index >= count)
                     index %= count;
                 else
                     if(index < 0)
-                        index = count + index % (count + 1);
+                        index = (count + index % count) % count;
 
                 TabPage page = tabPages[index];
 
@@ -376,21 +376,15 @@ namespace Zim
             ArrayList addMe = new ArrayList(groups);
             TabPage tab, first = null;
 
-            foreach(String g in groups)
+            foreach(TabPage page in tabs.TabPages)
             {
-                foreach(TabPage page in tabs.TabPages)
-                {
-                    if(page == tabNoGroup || page == tabSearch)
-                        continue;
-                    
-                    // Array.BinarySearch only gives correct answers if the groups array is sorted
-                    // in ascending order.
-                    if(Array.BinarySearch(groups, page.Text) < 0)
-                        removeMe.Add(page);
-                    else
-                        if(page.Text == g && addMe.Contains(g))
-                            addMe.Remove(g);
-                }
+                if(page == tabNoGroup || page == tabSearch)
+                    continue;
+                
+                if(Array.IndexOf(groups, page.Text) < 0)
+                    removeMe.Add(page);
+                else
+                    addMe.Remove(page.Text);
             }
 
             // remove the old tabs
@@ -646,6 +640,7 @@ namespace Zim
             {
                 // DoDragDrop returns only after the drop or cancel has finished.
                 listView.DoDragDrop(draggedItem, DragDropEffects.Move);
+                draggedItem = null;
             }
         }
 

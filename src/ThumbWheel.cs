@@ -92,15 +92,19 @@ namespace Zim
 
             brush.SetSigmaBellShape(0.4f, 1);
             e.Graphics.FillRectangle(brush, ClientRectangle);
-
-            Pen trough = new Pen(Color.FromArgb(128, 0, 0, 0), 1);
-            Pen hilight = new Pen(Color.FromArgb(196, 40, 40, 40), 2);
+            brush.Dispose();
 
             int pos, height = Height, repeat, i = 0;
             int width = Width;
 
             if (width < 8)
+            {
+                base.OnPaint(e);
                 return;
+            }
+
+            Pen trough = new Pen(Color.FromArgb(128, 0, 0, 0), 1);
+            Pen hilight = new Pen(Color.FromArgb(196, 40, 40, 40), 2);
 
             // One extra facet is drawn so that the facetPos shift still covers the right edge.
             width += facetSize;
@@ -131,6 +135,7 @@ namespace Zim
                     Color.Black, Color.Empty, 0, false);
 
             e.Graphics.FillRectangle(brush, rect);
+            brush.Dispose();
 
             rect = new Rectangle(Width * 5 / 6, 0, Width / 6, height);
             brush = new LinearGradientBrush(rect,
@@ -138,6 +143,10 @@ namespace Zim
 
             e.Graphics.FillRectangle(brush, rect);
             e.Graphics.DrawRectangle(hilight, 0, 0, Width - 1, Height - 1);
+            brush.Dispose();
+            trough.Dispose();
+            hilight.Dispose();
+            base.OnPaint(e);
         }
 
         /// <summary>
@@ -150,15 +159,11 @@ namespace Zim
             mouseDown = true;
             rolled = false;
 
-            try
-            {
-                // The empty catch also covers the case where nobody has subscribed and the event
-                // is null.
+            if (RollingStarted != null)
                 RollingStarted(this, EventArgs.Empty);
-            }
-            catch { }
 
             updateVelocity(e);
+            base.OnMouseDown(e);
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
@@ -172,16 +177,15 @@ namespace Zim
             if(!rolled)
                 Roll(Math.Sign(velocity));
 
-            try
-            {
+            if (RollingFinished != null)
                 RollingFinished(this, EventArgs.Empty);
-            }
-            catch { }
+            base.OnMouseUp(e);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             updateVelocity(e);
+            base.OnMouseMove(e);
         }
 
         private void updateVelocity(MouseEventArgs e)
@@ -230,12 +234,8 @@ namespace Zim
 
                 // Listeners hear only about real changes, so re-assigning the same value is
                 // silent.
-                if(lastValue != v)
-                    try
-                    {
-                        ValueChanged(this, EventArgs.Empty);
-                    }
-                    catch { }
+                if(lastValue != v && ValueChanged != null)
+                    ValueChanged(this, EventArgs.Empty);
             }
         }
 

@@ -41,9 +41,8 @@ namespace Zim
 
 		protected ZimConfig(){
 			defaultJabberDomain = System.Configuration.ConfigurationSettings.AppSettings["Jabber Default Domain"];
-			// With no domain setting this becomes "@" alone, which jid2email and email2jid then
-			// match against.
-			defaultJabberPostfix = "@"+defaultJabberDomain;
+			// With no domain setting the postfix stays empty: addresses are then used as they are.
+			if(defaultJabberDomain != null) defaultJabberPostfix = "@"+defaultJabberDomain;
 			jabberDomainExclusive = System.Configuration.ConfigurationSettings.AppSettings["Jabber Domain Exclusive"] == "true";
 			// CodeBase is a file URI; its local path is the install folder's.
 			installPath = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
@@ -120,7 +119,8 @@ namespace Zim
 			if(jid==null) return "";
 			int slash = jid.IndexOf('/');
 			if(slash>-1) jid = jid.Substring(0, slash);
-			return jid.Replace(defaultJabberPostfix,"").Replace('%','@');
+			if(defaultJabberPostfix.Length>0) jid = jid.Replace(defaultJabberPostfix,"");
+			return jid.Replace('%','@');
 		}
 		
 		public string email2jid(string email){

@@ -178,14 +178,17 @@ namespace Zim
 
 		/// <summary>
 		/// Managed temp files are deleted whenever the form is disposed; onExit disposes before
-		/// Application.Exit, so they are gone before the message loop ends. The tray icon is
-		/// disposed then too, while the display is still there.
+		/// Application.Exit, so they are gone before the message loop ends. The tray icon and the
+		/// balloon timer are disposed then too, while the display is still there.
 		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
 			ZimSession.Instance.Storage.DeleteManagedTempFiles();
 			if (disposing)
+			{
 				notifyIcon.Dispose();
+				downloadTimer.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 		public void ChooseLanguage()

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using jabber;
@@ -105,8 +106,8 @@ namespace Zim.Tests
 			}
 		}
 
-		/// <summary>Drags bob's first node onto a group, with Ctrl held or not.</summary>
-		private static void drag(ContactsForm form, string target, bool ctrl)
+		/// <summary>Drags bob's first node, or other data, onto a group, with Ctrl held or not.</summary>
+		private static void drag(ContactsForm form, string target, bool ctrl, object data = null)
 		{
 			Harness.OnUI(() =>
 			{
@@ -125,7 +126,7 @@ namespace Zim.Tests
 						break;
 					System.Threading.Thread.Sleep(20);
 				}
-				DragEventArgs e = new DragEventArgs(new DataObject(Nodes(form)[0]), ctrl ? 8 : 0, p.X, p.Y, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
+				DragEventArgs e = new DragEventArgs(new DataObject(data != null ? data : Nodes(form)[0]), ctrl ? 8 : 0, p.X, p.Y, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
 				call(form, "roster_DragOver", e);
 				call(form, "roster_DragDrop", e);
 			});
@@ -139,6 +140,15 @@ namespace Zim.Tests
 				ContactsForm form = AddAndApprove(bob);
 				Assert.Equal("bob", Harness.OnUI(() => Nodes(form)[0].Text));
 			}
+
+			// Without a default domain in the settings, addresses are shown and used as they are.
+			string config = Path.Combine(Path.GetTempPath(), "zim-no-domain.config");
+			File.WriteAllText(config, "<configuration><appSettings/></configuration>");
+			AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+			AppDomain plain = AppDomain.CreateDomain("no default domain", null, setup);
+			plain.DoCallBack(() => AppDomain.CurrentDomain.SetData("addresses", ZimConfig.Instance.jid2email("bob@localhost/test") + " " + ZimConfig.Instance.email2jid("bob@localhost")));
+			Assert.Equal("bob@localhost bob@localhost", plain.GetData("addresses"));
+			AppDomain.Unload(plain);
 		}
 
 		[Fact]
@@ -150,6 +160,19 @@ namespace Zim.Tests
 				string home = "Home " + DateTime.Now.Ticks, work = "Work " + DateTime.Now.Ticks;
 				drag(form, work, false, () => string.Join(",", bobGroups()) == work && inTree(form, work));
 				drag(form, home, true, () => string.Join(",", bobGroups()) == home + "," + work && Nodes(form).Length == 2);
+
+				// A drag started in the tree and cancelled with Esc; a later drop of other data
+				// changes nothing.
+				Harness.OnUI(() =>
+				{
+					Assembly swf = typeof(Control).Assembly;
+					Type msg = swf.GetType("System.Windows.Forms.Msg");
+					swf.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static, null, new Type[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null)
+						.Invoke(null, new object[] { Tree(form).Handle, Enum.ToObject(msg, 0x100), (IntPtr) 27, IntPtr.Zero });
+					call(form, "roster_ItemDrag", new ItemDragEventArgs(MouseButtons.Left, Nodes(form)[0]));
+				});
+				drag(form, work, false, "http://example.invalid/");
+				Assert.Equal(home + "," + work, string.Join(",", bobGroups()));
 			}
 		}
 

@@ -144,6 +144,18 @@ namespace Zim.Tests
 			Assert.Equal(pinned, rolled[1]);
 			Assert.NotEqual(after, rolled);
 			Harness.OnUI(() => tabs(queue).TabPages[1].ImageIndex = 0);
+
+			// More groups than tabs before, the wheel at its far right, then those groups vanish.
+			int extra = before.Length + 2;
+			for (int i = 0; i < extra; i++)
+				store.SaveGroups("shrink" + i + "@localhost", new string[] { "Shrink " + i });
+			Harness.OnUI(() => queue.UpdateData());
+			Harness.OnUI(() => { while (wheel.Value != wheel.Max) wheel.Roll(1); });
+			for (int i = 0; i < extra; i++)
+				store.SaveGroups("shrink" + i + "@localhost", new string[0]);
+			Harness.OnUI(() => queue.UpdateData());
+			Assert.Equal(before.Length, Harness.OnUI(() => tabNames(queue)).Length);
+			Assert.DoesNotContain("Shrink 0", Harness.OnUI(() => tabNames(queue)));
 		}
 	}
 }

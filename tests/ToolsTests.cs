@@ -141,6 +141,14 @@ namespace Zim.Tests
 			Assert.Equal("Menu-Exit#None", none.TranslationFor("Menu-Exit"));
 			Assert.Equal("Exit", none.TranslationFor("Menu-Exit", "Exit"));
 			Assert.Equal(none.UnknownFlagPath, none.CurrentFlagPath);
+
+			// A folder relative to the working one: the unknown flag's path is resolved once.
+			Directory.CreateDirectory("relative-lang");
+			foreach (string file in new string[] { "localization.xml", "_unknown.gif" })
+				File.Copy(Path.Combine(dir, file), Path.Combine("relative-lang", file), true);
+			LanguageSettings relative = new LanguageSettings("relative-lang", "German");
+			Assert.Equal(relative.UnknownFlagPath, relative.CurrentFlagPath);
+			Assert.NotNull(relative.CurrentFlagImage);
 		}
 	}
 }
