@@ -73,12 +73,11 @@ namespace Zim
 			contextMenu = new ContextMenu();
 			contextMenu.Popup += new EventHandler(contextMenu_Popup);
 			
-			MenuItem mi;
-			contextMenu.MenuItems.Add(mi = addMenuItem = new MenuItem("&Add / Authorize", new EventHandler(onContextAdd)));
+			contextMenu.MenuItems.Add(addMenuItem = new MenuItem("&Add / Authorize", new EventHandler(onContextAdd)));
 			addCmd.Click += new EventHandler(onAdd);
-			contextMenu.MenuItems.Add(mi = removeMenuItem = new MenuItem("&Remove", new EventHandler(onContextRemove)));
-			contextMenu.MenuItems.Add(mi = createMenuItem = new MenuItem("&Create Group", new EventHandler(onContextCreateGroup)));
-			contextMenu.MenuItems.Add(mi = renameMenuItem = new MenuItem("Rename &Group", new EventHandler(onContextRenameGroup)));
+			contextMenu.MenuItems.Add(removeMenuItem = new MenuItem("&Remove", new EventHandler(onContextRemove)));
+			contextMenu.MenuItems.Add(createMenuItem = new MenuItem("&Create Group", new EventHandler(onContextCreateGroup)));
+			contextMenu.MenuItems.Add(renameMenuItem = new MenuItem("Rename &Group", new EventHandler(onContextRenameGroup)));
 
 			roster.ContextMenu = contextMenu;
 			

@@ -222,7 +222,7 @@ namespace Zim
 			{
 				using (SQLiteCommand com = conn.CreateCommand())
 				{
-					object op = null;
+					object newPriority = null;
 
 					// Move up the priority of any jobs that:
 					//  a) have the same priority as the higher, or a higher priority
@@ -235,7 +235,7 @@ namespace Zim
 						                  "WHERE priority >= @priority AND " +
 						                  "notified_at <= @notified_at AND " +
 						                  "(url <> @url OR jid <> @jid)";
-						com.Parameters.Add("@priority", op = higher["priority"]);
+						com.Parameters.Add("@priority", newPriority = higher["priority"]);
 						com.Parameters.Add("@notified_at", higher["notified_at"]);
 						com.Parameters.Add("@url", current["url"]);
 						com.Parameters.Add("@jid", current["jid"]);
@@ -250,7 +250,7 @@ namespace Zim
 						                  "WHERE priority <= @priority AND " +
 						                  "notified_at >= @notified_at AND " +
 						                  "(url <> @url OR jid <> @jid)";
-						com.Parameters.Add("@priority", op = lower["priority"]);
+						com.Parameters.Add("@priority", newPriority = lower["priority"]);
 						com.Parameters.Add("@notified_at", lower["notified_at"]);
 						com.Parameters.Add("@url", current["url"]);
 						com.Parameters.Add("@jid", current["jid"]);
@@ -258,10 +258,10 @@ namespace Zim
 						com.Parameters.Clear();
 					}
 
-					if (op != null)
+					if (newPriority != null)
 					{
 						com.CommandText = "UPDATE incoming_queue SET priority = @priority WHERE url = @url AND jid = @jid";
-						com.Parameters.Add("@priority", op);
+						com.Parameters.Add("@priority", newPriority);
 						com.Parameters.Add("@url", current["url"]);
 						com.Parameters.Add("@jid", current["jid"]);
 						com.ExecuteNonQuery();

@@ -54,11 +54,11 @@ namespace Zim
 				// File size, type and icon are filled in only on the first nonzero id; later
 				// assignments just replace the id.
 				if(rowid==0 && value!=0){
-					Hashtable hti = ZimSession.Instance.Storage.GetDownloadInfo(value);
-					if(hti!=null){
-						lblFileInfo.Text = DataStore.GetSizeKBs(hti["size"]) + " " + hti["type"];
+					Hashtable info = ZimSession.Instance.Storage.GetDownloadInfo(value);
+					if(info!=null){
+						lblFileInfo.Text = DataStore.GetSizeKBs(info["size"]) + " " + info["type"];
 						// The icon is picked by the stored file name, not by the local path.
-						typeIcon.Image = fsImageList.SmallImageList.Images[fsImageList.GetTheFileIconIndex(Convert.ToString(hti["file_name"]))];
+						typeIcon.Image = fsImageList.SmallImageList.Images[fsImageList.GetTheFileIconIndex(Convert.ToString(info["file_name"]))];
 						
 					}
 				}

@@ -64,7 +64,8 @@ namespace Zim
 				return m_strCurrFlagPath;
 			}
 		}
-public System.Drawing.Bitmap CurrentFlagImage {
+
+		public System.Drawing.Bitmap CurrentFlagImage {
 			get {
 				if (m_bmpCurrFlag == null)
 				{
@@ -73,8 +74,8 @@ public System.Drawing.Bitmap CurrentFlagImage {
 					m_bmpCurrFlag = new Bitmap(m_strCurrFlagPath != null ? ResolvePath(m_strCurrFlagPath) : UnknownFlagPath);
 					m_bmpCurrFlag.MakeTransparent();
 				}
-					return m_bmpCurrFlag;
-				}
+				return m_bmpCurrFlag;
+			}
 		}
 
 
@@ -252,7 +253,7 @@ public System.Drawing.Bitmap CurrentFlagImage {
 			}
 			catch(Exception e)
 			{
-                System.Console.Error.WriteLine(e.Message);
+				System.Console.Error.WriteLine(e.Message);
 				if (xReader != null)
 					xReader.Close();
 			}

@@ -32,7 +32,7 @@ namespace Zim
         private int facetSize = 6, velocity = 0, facetPos = 0;
         private bool mouseDown = false;
         private bool rolled = false;
-        private int v = 0;
+        private int currentValue = 0;
         private Timer timer;
         private int max = 0;
 
@@ -216,25 +216,25 @@ namespace Zim
         /** The current value */
         public int Value
         {
-            get { return v; }
+            get { return currentValue; }
             set
             {
-                int lastValue = v;
-                v = value;
+                int lastValue = currentValue;
+                currentValue = value;
 
                 // Max 0 pins the value to 0. Otherwise the value wraps into 0..max, a cycle of
                 // max + 1 values: with max 10, -1 becomes 10 and 11 becomes 0, so one notch past
                 // an end moves by one.
                 if (max == 0)
-                    v = 0;
-                else if (v < 0)
-                    v = max + 1 + v % (max + 1);
-                else if(v > max)
-                    v %= max + 1;
+                    currentValue = 0;
+                else if (currentValue < 0)
+                    currentValue = max + 1 + currentValue % (max + 1);
+                else if(currentValue > max)
+                    currentValue %= max + 1;
 
                 // Listeners hear only about real changes, so re-assigning the same value is
                 // silent.
-                if(lastValue != v && ValueChanged != null)
+                if(lastValue != currentValue && ValueChanged != null)
                     ValueChanged(this, EventArgs.Empty);
             }
         }
@@ -248,7 +248,7 @@ namespace Zim
                 max = value;
 
                 // fix the value if needed
-                Value = v;
+                Value = currentValue;
             }
         }
 

@@ -47,7 +47,7 @@ class URLNotifier {
 	stream.Write(body, 0, body.Length);
 	stream.Close();
 
-	IAsyncResult res = req.BeginGetResponse(new AsyncCallback(ReadCallback), req);
+	req.BeginGetResponse(new AsyncCallback(ReadCallback), req);
 	return;
       } catch {
 	// on failure fall back to sending the original url

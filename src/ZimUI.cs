@@ -43,7 +43,6 @@ namespace Zim
 			// Puts the form's bottom-right corner on the bottom-right corner of the working area,
 			// beside the tray; the taskbar is left out of that area.
 			w.SetDesktopLocation(workingArea.Right - w.Width, workingArea.Bottom - w.Height);
-			return;
 		}
 		#endregion
 
@@ -73,7 +72,7 @@ namespace Zim
 		private NotifyIconEx notifyIcon;
 		private ZimHistory history;
 		private RolodexUI zimQueue;
-		private MenuItem chatterMenuIndex;
+		private MenuItem chatterMenu;
 		private EventHandler showZimEh = null;
 		private const int WM_QUERYENDSESSION = 0x0011;
 		private static bool isExiting = false;
@@ -137,7 +136,7 @@ namespace Zim
 			presenceMenu.MenuItems.Add(new MenuItem("-"));
 			// The returned item is stored, yet the whole menu is rebuilt on every popup, so this
 			// reference only stays valid until the next popup.
-			chatterMenuIndex = presenceMenu.MenuItems.Add(ls.TranslationFor("Menu-Chat"), buildChatterMenu());
+			chatterMenu = presenceMenu.MenuItems.Add(ls.TranslationFor("Menu-Chat"), buildChatterMenu());
 			presenceMenu.MenuItems.Add(new MenuItem("-"));
 			presenceMenu.MenuItems.Add(
 				ls.TranslationFor("Menu-Help"),
